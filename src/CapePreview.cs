@@ -120,7 +120,7 @@ internal sealed class CapePreview : IDisposable
   {
     var visual = p.GetComponent<VisEquipment>();
     var wardrobe = Gear.IsChest(selected) || Gear.IsLegs(selected);
-    var borrow = wardrobe ? Gear.EquippedPart(p, part) : Gear.Equipped(p);
+    var borrow = wardrobe ? Gear.EquippedPart(p, part) : Gear.Equipped(p, false);
     var borrowed = ReferenceEquals(borrow, selected);
     // Chest and leg marks are previewed on the pieces the player is wearing. For unequipped armor
     // there is no skinned mesh to print on, so an error is raised instead.
@@ -200,7 +200,7 @@ internal sealed class CapePreview : IDisposable
       }
     if (limb) {
       limbMarks = new LimbMarks(visual, part, true);
-      if (both) pairedMarks = new LimbMarks(visual, Placements.Leg(part) ? Placement.ChestFront : Placement.ChestBack, true);
+      if (both) pairedMarks = new LimbMarks(visual, Placements.Leg(part) ? Placement.RightLeg : Placement.RightArm, true);
     }
     else if (chest) {
       ChestData(draft, true, out var back, out var front2);

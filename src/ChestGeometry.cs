@@ -40,7 +40,7 @@ namespace MarkYourGear
                     try
                     {
                         face = new CapeSurface(onBody, m, equipment, "_ChestTex", front);
-                        if (face.Probe(data, require: true)) all.Add(face);
+                        if (face.Probe(data, envelope: true)) all.Add(face);
                         else throw new Exception("No usable chest texture");
                     }
                     catch (Exception exception) { face?.Dispose(); skips.Add(onBody.name + "[" + m + "]: " + exception.Message); }

@@ -1,4 +1,3 @@
-using ItemDrop = global::ItemDrop;
 
 namespace MarkYourGear {
   internal static class Placements {

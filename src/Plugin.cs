@@ -16,7 +16,7 @@ Placement placement;bool both;CapePreview preview=new CapePreview();readonly Ink
 bool browsing,draggingOpacity;MarkData beforeInk;bool beforeInkVisible;int category,browseIndex;int releaseFrame=-1;
 float armedAt,repeat;Vector3 lastMouse;ItemDrop.ItemData stampItem;GUIStyle title,label,small,button,selectedButton,help;Texture2D panel,accent;
 string PlacementLabel=>Placements.SelectionLabel(placement,both);
-bool front=>placement!=Placement.Cape;
+bool front=>placement!=Placement.Back;
 /// <summary>
 /// True while the panel is open and for the short grace period set by Close. Harmony patches can
 /// check it to swallow game input.
@@ -90,7 +90,7 @@ void Navigate(int dir){if(dir==1)row=(row+10)%11;else if(dir==2)row=(row+1)%11;e
 /// placements pin the category to 6 (sleeves) or 7 (legs). Other placements wrap through categories
 /// 0–5 only.
 /// </summary>
-void Change(int delta){if(capes.Count==0)return;message="";switch(row){case 0:selected=(selected+delta+capes.Count)%capes.Count;LoadDraft();break;case 1:Placement[] options=Placements.For(capes[selected]);int v=options.Length+(options.Length>1?1:0);int next=((both?options.Length:Array.IndexOf(options,placement))+delta+v)%v;both=next==options.Length;placement=both?(Gear.IsLegs(capes[selected])?Placement.BothLegs:Placement.BothArms):options[next];LoadDraft();break;case 2:category=Placements.Limb(placement)?(Placements.Leg(placement)?7:6):(category+delta+6)%6;draft.Pattern=PatternCatalog.At(category,0).Id;showMark=true;break;case 3:draft.Pattern=PatternCatalog.At(category,PatternCatalog.Index(draft.Pattern)+delta).Id;showMark=true;break;case 4:OpenInk();break;case 5:draft.Size=Mathf.Clamp(draft.Size+delta,0,2);showMark=true;break;case 6:draft.Height=Mathf.Clamp(draft.Height+delta,0,4);showMark=true;break;case 7:SetOpacity(draft.Opacity+delta*5);break;}preview.Invalidate();}
+void Change(int delta){if(capes.Count==0)return;message="";switch(row){case 0:selected=(selected+delta+capes.Count)%capes.Count;LoadDraft();break;case 1:Placement[] options=Placements.For(capes[selected]);int v=options.Length+(options.Length>1?1:0);int next=((both?options.Length:Array.IndexOf(options,placement))+delta+v)%v;both=next==options.Length;placement=both?(Gear.IsLegs(capes[selected])?Placement.LeftLeg:Placement.LeftArm):options[next];LoadDraft();break;case 2:category=Placements.Limb(placement)?(Placements.Leg(placement)?7:6):(category+delta+6)%6;draft.Pattern=PatternCatalog.At(category,0).Id;showMark=true;break;case 3:draft.Pattern=PatternCatalog.At(category,PatternCatalog.Index(draft.Pattern)+delta).Id;showMark=true;break;case 4:OpenInk();break;case 5:draft.Size=Mathf.Clamp(draft.Size+delta,0,2);showMark=true;break;case 6:draft.Height=Mathf.Clamp(draft.Height+delta,0,4);showMark=true;break;case 7:SetOpacity(draft.Opacity+delta*5);break;}preview.Invalidate();}
 void OpenBrowser(){browsing=true;browseIndex=Math.Max(0,PatternCatalog.Index(draft.Pattern));armedAt=Time.unscaledTime+.15f;}
 void SelectPattern(int index){draft.Pattern=PatternCatalog.At(category,index).Id;showMark=true;browsing=false;message="";preview.Invalidate();armedAt=Time.unscaledTime+.15f;}
 /// <summary>
