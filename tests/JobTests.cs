@@ -51,6 +51,7 @@ namespace MarkYourGear.Tests
             Craft("Runic Stamp");
             var saved = new ZPackage();
             player.GetInventory().Save(saved);
+            Assert.Same(Stamp.Prefab, Item("Runic Stamp").m_dropPrefab);
             var loaded = new Inventory(8, 4);
             loaded.Load(new ZPackage(saved.GetArray()));
             Assert.Contains(loaded.GetAllItems(), i => i.m_shared.m_name == "Runic Stamp" && i.m_dropPrefab == Stamp.Prefab);
@@ -224,6 +225,14 @@ namespace MarkYourGear.Tests
             chest.m_customData.Remove(Placements.Key(Placement.Back));
             Driver.Frame(30);
             Assert.Equal(both - back, Inked(player.gameObject));
+            // What is left faces the front (+Z) of the player.
+            foreach (var overlay in player.GetComponentsInChildren<Renderer>().Where(r => r.enabled && ChestStampSurface.InkMaterials.Contains(r.sharedMaterial)))
+            {
+                var mesh = ((SkinnedMeshRenderer)overlay).sharedMesh;
+                var t = mesh.triangles;
+                var n = mesh.normals;
+                for (var i = 0; i < t.Length; i += 3) Assert.True((n[t[i]] + n[t[i + 1]] + n[t[i + 2]]).z > 0);
+            }
         }
 
         [Fact]
