@@ -151,7 +151,6 @@ public sealed class GameObject : Object
         comps.Add(transform);
         All.Add(this);
     }
-    public bool activeSelf => active;
     public bool activeInHierarchy => active && (transform.parent is null || transform.parent.go.activeInHierarchy);
     public void SetActive(bool value) { if (active != value) { active = value; Sync(); } }
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));

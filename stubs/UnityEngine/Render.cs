@@ -162,36 +162,24 @@ public sealed class Shader : Object
 public class Material : Object
 {
     Dictionary<string, object> values = new();
-    Dictionary<string, Vector4> tiling = new();
-    public Shader shader { get; set; }
-    public Material(Shader shader) => this.shader = shader;
+    public Material(Shader shader) { }
     public Material(Material source)
     {
-        shader = source.shader;
         name = source.name;
         values = new(source.values);
-        tiling = new(source.tiling);
     }
     public bool HasProperty(string name) => values.ContainsKey(name);
     public void SetTexture(string name, Texture value) => values[name] = value;
     public Texture GetTexture(string name) => values.GetValueOrDefault(name) as Texture;
     public void SetColor(string name, Color value) => values[name] = value;
     public Color GetColor(string name) => values.GetValueOrDefault(name) is Color c ? c : default;
-    public void SetFloat(string name, float value) => values[name] = value;
-    public float GetFloat(string name) => values.GetValueOrDefault(name) is float f ? f : 0;
-    Vector4 Tiling(string name) => tiling.TryGetValue(name, out var t) ? t : new Vector4(1, 1, 0, 0);
-    public Vector2 GetTextureScale(string name) { var t = Tiling(name); return new(t.x, t.y); }
-    public Vector2 GetTextureOffset(string name) { var t = Tiling(name); return new(t.z, t.w); }
-    public void SetTextureScale(string name, Vector2 value) { var t = Tiling(name); tiling[name] = new(value.x, value.y, t.z, t.w); }
-    public void SetTextureOffset(string name, Vector2 value) { var t = Tiling(name); tiling[name] = new(t.x, t.y, value.x, value.y); }
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+    public Vector2 GetTextureScale(string name) => new(1, 1);
+    public Vector2 GetTextureOffset(string name) => new(0, 0);
 }
 
 public sealed class MaterialPropertyBlock
 {
     readonly Dictionary<string, object> values = new();
-    public bool isEmpty => values.Count == 0;
     public void Clear() => values.Clear();
     public void SetTexture(string name, Texture value) => values[name] = value;
     public Texture GetTexture(string name) => values.GetValueOrDefault(name) as Texture;
@@ -235,7 +223,6 @@ public class Texture2D : Texture
     }
     Color32[] Pixels => readable ? px : throw new InvalidOperationException("Texture '" + name + "' is not readable.");
     public void SetPixel(int x, int y, Color color) => Pixels[y * w + x] = color;
-    public Color GetPixel(int x, int y) => Pixels[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
     public void SetPixels32(Color32[] colors) => Array.Copy(colors, Pixels, px.Length);
     public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
