@@ -60,7 +60,6 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
     public HashSet<string> m_knownStations = new HashSet<string>(), m_knownRecipes = new HashSet<string>();
-    public Vector3 m_moveDir;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput() => !InventoryGui.IsVisible() && !Menu.IsVisible();
@@ -84,14 +83,6 @@ public class PlayerController : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput() => !InventoryGui.IsVisible() && !Menu.IsVisible();
-
-    void Update()
-    {
-        var p = GetComponent<Player>(); if (!p) return;
-        var move = new Vector3(ZInput.GetJoyLeftStickX(), 0, -ZInput.GetJoyLeftStickY());
-        if (Input.GetKey(KeyCode.W)) move.z += 1; if (Input.GetKey(KeyCode.S)) move.z -= 1; if (Input.GetKey(KeyCode.D)) move.x += 1; if (Input.GetKey(KeyCode.A)) move.x -= 1;
-        p.m_moveDir = TakeInput() ? move : Vector3.zero;
-    }
 }
 
 public class VisEquipment : MonoBehaviour

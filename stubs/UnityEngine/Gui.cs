@@ -105,10 +105,8 @@ public static class Input
 public static class Time
 {
     public static int frameCount { get; internal set; }
-    public static float time => frameCount / 60f;
-    public static float unscaledTime => time;
-    public static float deltaTime => frameCount > 0 ? 1 / 60f : 0;
-    public static float unscaledDeltaTime => deltaTime;
+    public static float unscaledTime => frameCount / 60f;
+    public static float unscaledDeltaTime => frameCount > 0 ? 1 / 60f : 0;
 }
 
 public static class Cursor

@@ -31,7 +31,6 @@ public struct Vector2
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => default;
-    public static Vector2 one => new(1, 1);
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
