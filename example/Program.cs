@@ -1,6 +1,7 @@
 // The start: a console host that does the loader's and the game's part for the plugin, driven by
 // actions read one a line from standard input (see README.md).
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -9,8 +10,9 @@ using UnityEngine;
 
 Chainloader.ConfigPath = Path.Combine(Path.GetTempPath(), "markyourgear-example");
 if (args.Contains("--dye")) Chainloader.Load(typeof(DyeYourGear.DyePlugin));
-Chainloader.Load(typeof(MarkYourGear.Plugin));
+var plugin = Chainloader.Load(typeof(MarkYourGear.Plugin));
 var player = World.Start();
+var players = new List<Player> { player };
 Driver.Frame(30);
 ItemDrop.ItemData Carried(string name) => player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == name);
 float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
@@ -29,11 +31,24 @@ for (string line; (line = Console.ReadLine()) != null;)
             case "use": player.UseItem(player.GetInventory(), Carried(rest), false); break;
             case "equip": player.ToggleEquipped(Carried(rest)); break;
             case "hit": player.Damage(new HitData { m_damage = 1 }); break;
-            case "craft":
-                InventoryGui.instance.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.m_itemData.m_shared.m_name == rest && player.IsRecipeKnown(rest));
-                InventoryGui.instance.m_craftUpgradeItem = null;
-                InventoryGui.instance.DoCrafting(player);
+            case "craft": Craft(rest, null); break;
+            case "upgrade": Craft(rest, Carried(rest)); break;
+            case "save":
+                // Leaving and rejoining: the inventory is saved, loaded back in its place and the worn items put on again.
+                var worn = player.GetInventory().GetAllItems().Where(i => i.m_equipped).Select(i => i.m_gridPos).ToList();
+                var package = new ZPackage();
+                player.GetInventory().Save(package);
+                player.GetInventory().Load(new ZPackage(package.GetArray()));
+                foreach (var at in worn) player.EquipItem(player.GetInventory().GetItemAt(at.x, at.y));
                 break;
+            case "drop":
+                var dropped = Carried(rest);
+                player.UnequipItem(dropped);
+                player.GetInventory().RemoveItem(dropped);
+                Console.WriteLine("dropped " + rest + ": " + ItemDrop.DropItem(dropped, dropped.m_stack, player.transform.position + Vector3.forward, Quaternion.identity).m_itemData.m_shared.m_name);
+                break;
+            case "join": players.Add(World.SpawnRemote()); break;
+            case "unload": UnityEngine.Object.Destroy(plugin.gameObject); break;
             case "show":
                 foreach (var drawn in Driver.Drawn.Where(d => d.Kind != "texture"))
                     Console.WriteLine(drawn.Kind + " (" + drawn.Rect.x + "," + drawn.Rect.y + " " + drawn.Rect.width + "x" + drawn.Rect.height + ") " + drawn.Text);
@@ -55,8 +70,9 @@ for (string line; (line = Console.ReadLine()) != null;)
 }
 
 foreach (var item in player.GetInventory().GetAllItems())
-    Console.WriteLine("item " + item.m_shared.m_name + (item.m_equipped ? " (equipped)" : "") + string.Concat(item.m_customData.Select(p => "  " + p.Key + "=" + p.Value)));
-foreach (var renderer in player.GetComponentsInChildren<Renderer>(true))
+    Console.WriteLine("item " + item.m_shared.m_name + (item.m_equipped ? " (equipped)" : "") + (item.m_quality > 1 ? " quality " + item.m_quality : "") + string.Concat(item.m_customData.Select(p => "  " + p.Key + "=" + p.Value)));
+foreach (var someone in players)
+foreach (var renderer in someone.GetComponentsInChildren<Renderer>(true))
     for (var slot = 0; slot < renderer.sharedMaterials.Length; slot++)
     {
         var material = renderer.sharedMaterials[slot];
@@ -65,8 +81,16 @@ foreach (var renderer in player.GetComponentsInChildren<Renderer>(true))
         var shown = block.GetTexture("_MainTex") ?? material.GetTexture("_MainTex");
         var texels = shown is Texture2D picture && (shown.name.StartsWith("MYG_") || shown != material.GetTexture("_MainTex"))
             ? Stamped(picture, material.GetTexture("_MainTex") as Texture2D) : "";
-        Console.WriteLine("renderer " + renderer.name + "[" + slot + "]" + (renderer.enabled ? "" : " (hidden)") + ": " + (shown ? shown.name + " " + shown.width + "x" + shown.height : "none") + texels);
+        Console.WriteLine("renderer " + someone.name + " " + renderer.name + "[" + slot + "]" + (renderer.enabled ? "" : " (hidden)") + ": " + (shown ? shown.name + " " + shown.width + "x" + shown.height : "none") + texels);
     }
+
+// Crafts the named item at the workbench: a new one from a known recipe, or an upgrade of the given carried one.
+void Craft(string name, ItemDrop.ItemData upgrade)
+{
+    InventoryGui.instance.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.m_itemData.m_shared.m_name == name && (upgrade != null || player.IsRecipeKnown(name)));
+    InventoryGui.instance.m_craftUpgradeItem = upgrade;
+    InventoryGui.instance.DoCrafting(player);
+}
 
 // Texels of a stamped cape texture that differ from the plain texture it was made from, or the inked
 // texels of an ink overlay.
