@@ -31,6 +31,8 @@ for (string line; (line = Console.ReadLine()) != null;)
             case "use": player.UseItem(player.GetInventory(), Carried(rest), false); break;
             case "equip": player.ToggleEquipped(Carried(rest)); break;
             case "hit": player.Damage(new HitData { m_damage = 1 }); break;
+            // The dye add-on's part when a player dyes a carried item: the colour goes into the item's data.
+            case "dye": Carried(string.Join(" ", words[1..^1])).m_customData["DyeYourGear.Color"] = words[^1]; break;
             case "craft": Craft(rest, null); break;
             case "upgrade": Craft(rest, Carried(rest)); break;
             case "save":
@@ -81,7 +83,9 @@ foreach (var renderer in someone.GetComponentsInChildren<Renderer>(true))
         var shown = block.GetTexture("_MainTex") ?? material.GetTexture("_MainTex");
         var texels = shown is Texture2D picture && (shown.name.StartsWith("MYG_") || shown != material.GetTexture("_MainTex"))
             ? Stamped(picture, material.GetTexture("_MainTex") as Texture2D) : "";
-        Console.WriteLine("renderer " + someone.name + " " + renderer.name + "[" + slot + "]" + (renderer.enabled ? "" : " (hidden)") + ": " + (shown ? shown.name + " " + shown.width + "x" + shown.height : "none") + texels);
+        Color32 tint = material.GetColor("_Color");
+        Console.WriteLine("renderer " + someone.name + " " + renderer.name + "[" + slot + "]" + (renderer.enabled ? "" : " (hidden)") + ": " + (shown ? shown.name + " " + shown.width + "x" + shown.height : "none") + texels
+            + (material.HasProperty("_Color") ? $", tint {tint.r:X2}{tint.g:X2}{tint.b:X2}" : ""));
     }
 
 // Crafts the named item at the workbench: a new one from a known recipe, or an upgrade of the given carried one.
