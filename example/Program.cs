@@ -83,9 +83,8 @@ foreach (var renderer in someone.GetComponentsInChildren<Renderer>(true))
         var shown = block.GetTexture("_MainTex") ?? material.GetTexture("_MainTex");
         var texels = shown is Texture2D picture && (shown.name.StartsWith("MYG_") || shown != material.GetTexture("_MainTex"))
             ? Stamped(picture, material.GetTexture("_MainTex") as Texture2D) : "";
-        Color32 tint = material.GetColor("_Color");
         Console.WriteLine("renderer " + someone.name + " " + renderer.name + "[" + slot + "]" + (renderer.enabled ? "" : " (hidden)") + ": " + (shown ? shown.name + " " + shown.width + "x" + shown.height : "none") + texels
-            + (material.HasProperty("_Color") ? $", tint {tint.r:X2}{tint.g:X2}{tint.b:X2}" : ""));
+            + (material.HasProperty("_Color") ? ", tint " + ColorUtility.ToHtmlStringRGB(material.GetColor("_Color")) : ""));
     }
 
 // Crafts the named item at the workbench: a new one from a known recipe, or an upgrade of the given carried one.
