@@ -313,7 +313,7 @@ namespace MarkYourGear
                 Color32 originalPixel = basePixels[index];
                 float strength = mask.Alpha[n] / 255f;
                 if (strength > .05f) coveredRegion++;
-                if (strength > .05f && originalPixel.a > .05f) overlap++;
+                if (strength > .05f && ((Color)originalPixel).a > .05f) overlap++;
                 // Existing shading of the base texture remains visible under the dye.
                 float relief = .8f + .2f * ((Color)originalPixel).grayscale;
                 Color tinted = Color.Lerp(shadedBase[index], colour * relief,

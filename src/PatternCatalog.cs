@@ -34,7 +34,7 @@ namespace MarkYourGear {
     /// Reached only through Find with the id "raven". It is kept out of Patterns, so it never
     /// appears in category browsing and Index returns -1 for it.
     /// </summary>
-    private static readonly PatternInfo LegacyRaven = new PatternInfo("raven", "Raven (classic)", 0, "raven");
+    private static readonly PatternInfo LegacyRaven = new PatternInfo("raven", "Raven (classic)", 0);
     /// <summary>
     /// Returns null for an unknown id. The scan is linear and returns the first match, so ids
     /// should stay unique.

@@ -205,6 +205,9 @@ namespace MarkYourGear.Tests
                 var cape = body.GetComponentsInChildren<MeshRenderer>().Single(r => r.name == "CapeCloth(Clone)");
                 Assert.InRange(Stamped(cape), 100, 64 * 64 - 1);
             }
+            Item("Cape").m_customData[Placements.Key(Placement.Back)] = "2|raven|65B9E7|2|2";
+            Driver.Frame(30);
+            Assert.InRange(Stamped(player.GetComponentsInChildren<MeshRenderer>().Single(r => r.name == "CapeCloth(Clone)")), 100, 64 * 64 - 1);
         }
 
         [Fact]

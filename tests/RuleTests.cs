@@ -77,7 +77,7 @@ public class RuleTests
     [Fact]
     public void CatalogKeepsClassicRavenOutOfBrowsing()
     {
-        Assert.Equal("raven", PatternCatalog.Find("raven").Resource);
+        Assert.Equal("Patterns.raven", PatternCatalog.Find("raven").Resource);
         Assert.Equal(-1, PatternCatalog.Index("raven"));
         Assert.DoesNotContain(PatternCatalog.Patterns, p => p.Id == "raven");
     }
